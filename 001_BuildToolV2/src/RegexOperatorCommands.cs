@@ -62,7 +62,7 @@ namespace BuildToolV2
         public string RegexAndRemoveMatch(string input, string regularExpression)
         {
             string matched = RegexText(regularExpression, input);
-            string returnValue = input.Replace(matched,"");
+            string returnValue = matched == "" ? input : input.Replace(matched,"");
             return returnValue;
         }
 
