@@ -53,24 +53,28 @@ namespace BuildToolV2
             XmlTextReader xmlr = new XmlTextReader(xmlFile);
             // A null resolver stops external DTDs and entities from being fetched while reading.
             xmlr.XmlResolver = null;
-            if(parentName != "")
+            try
             {
-                xmlr.ReadToDescendant(parentName);
-                if (xmlr.ReadToFollowing(elementName))
+                if(parentName != "")
                 {
-                    elementContents = xmlr.ReadElementContentAsString();
+                    xmlr.ReadToDescendant(parentName);
+                    if (xmlr.ReadToFollowing(elementName))
+                    {
+                        elementContents = xmlr.ReadElementContentAsString();
+                    }
+                }
+                else
+                {
+                    if (elementName != "" && xmlr.ReadToDescendant(elementName))
+                    {
+                        elementContents = xmlr.ReadElementContentAsString();
+                    }
                 }
             }
-            else
+            finally
             {
-                if (elementName != "")
-                {
-                    xmlr.ReadToDescendant(elementName);
-                    elementContents = xmlr.ReadElementContentAsString();
-                }
+                xmlr.Close();
             }
-
-            xmlr.Close();
             return elementContents;
         }
 
@@ -335,7 +339,7 @@ namespace BuildToolV2
                     }
                 }
             }
-            catch (Exception exception) { Console.WriteLine(exception.InnerException); }
+            catch (Exception exception) { Console.WriteLine(exception); }
 
             return BugListRef;
         }

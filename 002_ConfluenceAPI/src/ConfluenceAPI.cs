@@ -185,7 +185,7 @@ namespace ConfluenceAPI
         {
             byte[] toReturn = null;
             //Convert contents of JSON to a byte array
-            toReturn = System.Text.Encoding.ASCII.GetBytes(string.Join(string.Empty, toConvert));
+            toReturn = System.Text.Encoding.UTF8.GetBytes(string.Join(string.Empty, toConvert));
 
             return toReturn;
         }
@@ -341,9 +341,9 @@ namespace ConfluenceAPI
                 writer.WriteLine("--" + boundary);
                 writer.WriteLine(@"Content-Disposition: form-data; name=""minorEdit""; filename=""minorEdit""");
                 writer.WriteLine();
-                writer.WriteLine("true");
+                writer.Write("true");
                 writer.Flush();
-                // This blank line ends the minorEdit value before the next boundary.
+                // This line break ends the minorEdit value before the next boundary.
                 writer.WriteLine();
 
                 writer.WriteLine("--" + boundary);
@@ -361,8 +361,11 @@ namespace ConfluenceAPI
                 //set content length to new length of the stream created.
                 request.ContentLength = requestBody.Length;
 
-                //copy the stream data to the request stream data.
-                requestBody.CopyTo(request.GetRequestStream());
+                //copy the stream data to the request stream data, then close it.
+                using (Stream requestStream = request.GetRequestStream())
+                {
+                    requestBody.CopyTo(requestStream);
+                }
 
                 //close the stream to avoid memory leaks
                 writer.Dispose();
@@ -412,9 +415,7 @@ namespace ConfluenceAPI
         //If the page data does not exist, cause failure.
         public void JsonToAttachment(string confluencePageId, string attachmentName, string content, string contentType)
         {
-            // The title filter goes into the query string without escaping, so an attachment name
-            // with spaces or & changes the query.
-            string metaData = getPage(confluenceSettings.baseConfluenceAPIUri + confluencePageId + @"/child/attachment?title=" + attachmentName);
+            string metaData = getPage(confluenceSettings.baseConfluenceAPIUri + confluencePageId + @"/child/attachment?title=" + Uri.EscapeDataString(attachmentName));
 
             if (metaData == null)
             {
@@ -434,7 +435,8 @@ namespace ConfluenceAPI
                 string download_location = getDownloadLocation(jsonObject);
                 string download_id = getDownloadId(jsonObject);
 
-                string confluenceDownload = getPage(confluenceSettings.baseConfluenceServer + download_location);
+                // The download is read as it is: getPage would rename "base" keys inside the content.
+                string confluenceDownload = PerformConnection("GET", confluenceSettings.baseConfluenceServer + download_location);
                 if (confluenceDownload == null)
                 {
                     return;
@@ -711,7 +713,7 @@ namespace ConfluenceAPI
                 {
                     // downloadLocation is a server-relative path; EndpointCombine makes sure
                     // exactly one slash joins it to the base server.
-                    string json = getPage(EndpointCombine(confluenceSettings.baseConfluenceServer, info.downloadLocation));
+                    string json = PerformConnection("GET", EndpointCombine(confluenceSettings.baseConfluenceServer, info.downloadLocation));
                     if (json == null)
                     {
                         return null;
@@ -736,7 +738,7 @@ namespace ConfluenceAPI
                 if (info.filename.ToLower() == attachName.ToLower())
                 {
 
-                    string json = getPage(EndpointCombine(confluenceSettings.baseConfluenceServer, info.downloadLocation));
+                    string json = PerformConnection("GET", EndpointCombine(confluenceSettings.baseConfluenceServer, info.downloadLocation));
                     if (json == null)
                     {
                         return null;
@@ -795,13 +797,12 @@ namespace ConfluenceAPI
         {
             //Property for pages in confluence
             ConfluencePage returnPage = new ConfluencePage();
-            string getPage = confluenceSettings.baseConfluenceAPIUri + @"search?cql=title=""" + toFindTitle + @"""&limit=1&expand=body.storage,version";
-            // A failed request returns null here, and DeserializeResponse on null throws instead
-            // of producing an empty page.
-            JObject json = PerformConnection("GET", getPage).DeserializeResponse();
-            // No match returns an empty ConfluencePage, the same result as a failed
-            // RetrievePageByID.
-            if (json["results"].Count() == 0)
+            string getPage = confluenceSettings.baseConfluenceAPIUri + @"search?cql=title=""" + Uri.EscapeDataString(toFindTitle.Replace(@"""", @"\""")) + @"""&limit=1&expand=body.storage,version";
+            string pageResponse = PerformConnection("GET", getPage);
+            JObject json = pageResponse == null ? null : pageResponse.DeserializeResponse();
+            // A failed request or no match returns an empty ConfluencePage, the same result as a
+            // failed RetrievePageByID.
+            if (json == null || json["results"].Count() == 0)
             {
                 return returnPage;
             }

@@ -244,7 +244,7 @@ namespace ConfluenceServer
             return Json(200, PageJson(page));
         }
 
-        // Reads the CQL the client writes: title="…", macro = NAME, and space = KEY AND macro = NAME.
+        // Reads the CQL the client writes: title="…" (\" for a quote), macro = NAME, and space = KEY AND macro = NAME.
         Reply Search(HttpListenerRequest request)
         {
             string cql = request.QueryString["cql"] ?? "";
@@ -253,7 +253,7 @@ namespace ConfluenceServer
             IEnumerable<Page> found;
             if (title.Success)
             {
-                found = pages.Where(p => p.title == title.Groups[1].Value);
+                found = pages.Where(p => p.title == title.Groups[1].Value.Replace("\\\"", "\""));
             }
             else if (macro.Success)
             {

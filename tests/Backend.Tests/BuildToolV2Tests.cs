@@ -37,6 +37,7 @@ namespace Backend.Tests
         {
             Assert.Equal("dev", xml.GetElementFromXMLFile("Branch", "", file));
             Assert.Equal("old", xml.GetElementFromXMLFile("Root", "Saved", file));
+            Assert.Equal("", xml.GetElementFromXMLFile("Missing", "", file));
             Assert.Equal(new[] { "x:/depot", "dev" }, xml.GetListOfTagContents("Paths", file));
             Assert.Equal(new[] { "Root", "Other" }, xml.GetListOfChildrenfromParent("Saved", file));
             Assert.Equal(new[] { "Root=x:/depot", "Branch=dev" },

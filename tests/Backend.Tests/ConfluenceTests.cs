@@ -169,6 +169,9 @@ namespace Backend.Tests
             Assert.Equal(2, confluence.GetConfluenceAttachVersion(page, "build.txt"));
             Assert.Equal(2, SentCount(confluence, id, "build.txt"));
 
+            confluence.FileToAttachment(page, "text.json", null, new List<string> { "{\"name\":", "\"caf\u00e9\"}" }, null, "application/json", "1");
+            Assert.Equal("caf\u00e9", (string)confluence.GetJsonAttachmentAsJObject(id, "text.json")["name"]);
+
             confluence.FileToAttachment(page, "empty.txt", null, null, null, "text/plain", "1");
             Assert.Equal(0, SentCount(confluence, id, "empty.txt"));
         }
