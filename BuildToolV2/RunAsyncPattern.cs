@@ -18,11 +18,9 @@ namespace BuildToolV2
 
             object cmdPromptProcess = "";
 
-            AsyncExecuteCommandSyncDelegate del1 = (AsyncExecuteCommandSyncDelegate)((System.Runtime.Remoting.Messaging.AsyncResult)result).AsyncDelegate;
+            AsyncExecuteCommandSyncDelegate del = (AsyncExecuteCommandSyncDelegate)((AsyncResult)result).AsyncDelegate;
 
-            string pass = (string)result.AsyncState;
-
-            string K = del1.EndInvoke(ref cmdPromptProcess, result);
+            del.EndInvoke(ref cmdPromptProcess, result);
 
             waiter.Set();
         }
