@@ -20,7 +20,7 @@ namespace BuildToolV2
 
             foreach (Match match in matches)
             {
-                return returnValue = match.Value.ToString();
+                return match.Value;
             }
             return returnValue;
         }
@@ -38,8 +38,8 @@ namespace BuildToolV2
 
             foreach (Match match in matches)
             {
-                if (!returnValue.Contains(match.Value.ToString()))
-                    returnValue.Add(match.Value.ToString());
+                if (!returnValue.Contains(match.Value))
+                    returnValue.Add(match.Value);
             }
             
             return returnValue;
@@ -70,7 +70,7 @@ namespace BuildToolV2
         {
             // For a name like "Parent_Element" the match "_Element" trimmed of '_' gives
             // "Element".
-            string returnValue = RegexAndRemoveChar(button.Name.ToString(), @"(_\w+)", '_');
+            string returnValue = RegexAndRemoveChar(button.Name, @"(_\w+)", '_');
             return returnValue;
         }
 
@@ -78,7 +78,7 @@ namespace BuildToolV2
         {
             // For "Parent_Element" the greedy match "Parent_" trimmed gives "Parent"; with more
             // underscores everything up to the last one is kept.
-            string returnValue = RegexAndRemoveChar(button.Name.ToString(), @"(\w+_)", '_');
+            string returnValue = RegexAndRemoveChar(button.Name, @"(\w+_)", '_');
             return returnValue;
         }
     }

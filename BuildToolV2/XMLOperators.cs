@@ -98,7 +98,7 @@ namespace BuildToolV2
 
                     foreach (XElement elem  in elements)
                     {
-                        elementList.Add(elem.Value.ToString());
+                        elementList.Add(elem.Value);
                     }
                 }
             }
@@ -152,7 +152,7 @@ namespace BuildToolV2
 
                     foreach (XElement elem in elements)
                     {
-                        listOfElementAndData.Add(new ElementData(elem.Name.ToString(), elem.Value.ToString()));
+                        listOfElementAndData.Add(new ElementData(elem.Name.ToString(), elem.Value));
                     }
                 }
             }
@@ -180,7 +180,7 @@ namespace BuildToolV2
                     
                         // Each matching tag must carry at least two attributes; ElementAt throws
                         // otherwise. Order is the attributes' document order.
-                        listOfElementAndData.Add(new ElementData(atts.ElementAt(0).Value.ToString(), atts.ElementAt(1).Value.ToString()));
+                        listOfElementAndData.Add(new ElementData(atts.ElementAt(0).Value, atts.ElementAt(1).Value));
                     
                 }
             }

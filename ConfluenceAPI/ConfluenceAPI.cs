@@ -677,7 +677,7 @@ namespace ConfluenceAPI
         //Update and existing page's body using the confluence api.
         public void UpdateExistingPage(ConfluencePage curPage)
         {
-            string newData = curPage.body.DocumentNode.OuterHtml.ToString();
+            string newData = curPage.body.DocumentNode.OuterHtml;
             JObject submitData = JObject.FromObject(new
             {
                 body = new
