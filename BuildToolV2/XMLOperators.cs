@@ -302,30 +302,30 @@ namespace BuildToolV2
         }
 
         // function to retrieve bugs from xml string, skipping bugs whose state matches the filter
-        public List<Bug> GetFieldValuesfromXMLList(string file, List<Bug> BugListRef, string StatusFilter)
+        public List<Bug> GetFieldValuesfromXMLList(string xmlString, List<Bug> BugListRef, string StatusFilter)
         {
             XmlDocument xmlDoc = new XmlDocument();
             xmlDoc.XmlResolver = null;
             try
             {
-                xmlDoc.LoadXml(file);
+                xmlDoc.LoadXml(xmlString);
 
                 XmlNodeList xmlNodeList = xmlDoc.GetElementsByTagName("bug");
 
-                foreach (XmlElement ns in xmlNodeList)
+                foreach (XmlElement bugElement in xmlNodeList)
                 {
                     string localid = "";
                     string localsummary = "";
                     string localcategory = "";
                     string localprojectId = "";
                     string localstate = "";
-                    foreach (XmlElement ns2 in ns.ChildNodes)
+                    foreach (XmlElement field in bugElement.ChildNodes)
                     {
-                        if (ns2.Name == "id") { localid = ns2.InnerText; }
-                        if (ns2.Name == "summary") { localsummary = ns2.InnerText; }
-                        if (ns2.Name == "category") { localcategory = ns2.InnerText; }
-                        if (ns2.Name == "projectId") { localprojectId = ns2.InnerText; }
-                        if (ns2.Name == "state") { localstate = ns2.InnerText; }
+                        if (field.Name == "id") { localid = field.InnerText; }
+                        if (field.Name == "summary") { localsummary = field.InnerText; }
+                        if (field.Name == "category") { localcategory = field.InnerText; }
+                        if (field.Name == "projectId") { localprojectId = field.InnerText; }
+                        if (field.Name == "state") { localstate = field.InnerText; }
 
                     }
 
@@ -333,9 +333,9 @@ namespace BuildToolV2
                     {
                         // A missing or non-numeric id throws here, ending the whole parse; bugs
                         // already added remain in the list.
-                        Bug test = new Bug(Convert.ToInt32(localid), localsummary, localcategory, localprojectId, localstate);
+                        Bug bug = new Bug(Convert.ToInt32(localid), localsummary, localcategory, localprojectId, localstate);
 
-                        BugListRef.Add(test);
+                        BugListRef.Add(bug);
                     }
                 }
             }

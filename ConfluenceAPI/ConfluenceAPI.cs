@@ -445,18 +445,18 @@ namespace ConfluenceAPI
                 {
                     uri = uri + download_id + @"/data";
                 }
-                ConfluenceAttachment test = new ConfluenceAttachment();
+                ConfluenceAttachment toSend = new ConfluenceAttachment();
                 // Change detection compares the text as a whole string: the downloaded body
                 // against the new content, with no normalisation of line endings or encoding.
                 if (content != confluenceDownload)
                 {
                     Console.WriteLine("Changes Detected. Updating...");
 
-                    test.FileName = attachmentName;
-                    test.attachmentType = contentType;
-                    test.content = System.Text.Encoding.UTF8.GetBytes(content);
+                    toSend.FileName = attachmentName;
+                    toSend.attachmentType = contentType;
+                    toSend.content = System.Text.Encoding.UTF8.GetBytes(content);
                     //save file attachment.
-                    PostAttachment(uri, test);
+                    PostAttachment(uri, toSend);
                 }
                 else
                 {
@@ -468,16 +468,16 @@ namespace ConfluenceAPI
             else
             {
                 //handle new file here.
-                ConfluenceAttachment test = new ConfluenceAttachment();
+                ConfluenceAttachment newAttachment = new ConfluenceAttachment();
 
                 Console.WriteLine("New file Detected. Sending...");
 
-                test.FileName = attachmentName;
+                newAttachment.FileName = attachmentName;
                 // New attachments are always sent as application/octet-stream, whatever
                 // contentType was passed; only updates use contentType.
-                test.attachmentType = "application/octet-stream";
-                test.content = System.Text.Encoding.UTF8.GetBytes(content);
-                PostAttachment(uri, test);
+                newAttachment.attachmentType = "application/octet-stream";
+                newAttachment.content = System.Text.Encoding.UTF8.GetBytes(content);
+                PostAttachment(uri, newAttachment);
             }
         }
 
