@@ -223,7 +223,6 @@ namespace ConfluenceAPI
                 {
                     JObject desJson = jsonString.DeserializeResponse();
                     JArray resultsArray = JArray.Parse(desJson.Property("results").Value.ToString());
-                    int count = 1;
                     if(resultsArray.Count == 0)
                     {
                         break;
@@ -233,7 +232,6 @@ namespace ConfluenceAPI
                         JObject attachmentJson = (JObject)attachment;
                         ConfluenceAttachmentInfo attachInfo = GetAttachmentInfo(attachmentJson);
                         toReturn.Add(attachInfo);
-                        count++;
                     }
                 }
             }
